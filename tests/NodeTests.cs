@@ -60,21 +60,10 @@ namespace Bilanzzaehler.Tests
             var node = new Node(_context);
             node.MaxSprung.Value = 5;
 
-            Feed(node, 10, 30, 31);
-            Set(node, n => n.ZaehlerZuruecksetzen.Value = false);   // an execution that did not set Stand
-            AssertOutputs(node, 0, 0, 0, 10);
-
-            Feed(node, 30.5);
-            AssertOutputs(node, 0, 20.5, 0, 30.5);
-        }
-
-        [Fact]
-        public void SpikeFilter_GlitchCountsNothingAndAFarOutlierStartsConfirmationOver()
-        {
-            var node = new Node(_context);
-            node.MaxSprung.Value = 5;
-
+            // A glitch that falls back to the reference, and an outlier far from the previous one,
+            // start the confirmation over; an execution that did not set Stand confirms nothing.
             Feed(node, 10, 30, 10, 30, 31, 45, 46);
+            Set(node, n => n.ZaehlerZuruecksetzen.Value = false);
             AssertOutputs(node, 0, 0, 0, 10);
 
             Feed(node, 45.5);

@@ -36,8 +36,8 @@ namespace Example
 
                 string[] parts = line.Split('=', 2);
                 PropertyInfo property = typeof(Node).GetProperty(parts[0]);
-                if (parts.Length < 2 || property == null ||
-                    !property.IsDefined(typeof(InputAttribute)) && !property.IsDefined(typeof(ParameterAttribute)))
+                bool isInput = inputs.Contains(property);
+                if (parts.Length < 2 || property == null || !isInput && !property.IsDefined(typeof(ParameterAttribute)))
                 {
                     Console.Error.WriteLine($"not Name=value with an input or parameter of the node: {line}");
                     continue;
@@ -56,7 +56,7 @@ namespace Example
                         continue;
                 }
 
-                if (!inputs.Contains(property))
+                if (!isInput)
                 {
                     continue;
                 }

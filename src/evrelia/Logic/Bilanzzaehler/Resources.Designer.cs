@@ -1,4 +1,4 @@
-namespace A {
+namespace evrelia.Logic.Bilanzzaehler {
     /// <summary>
     ///   A strongly-typed resource class, for looking up localized strings, etc.
     /// </summary>
@@ -9,14 +9,14 @@ namespace A {
     [global::System.CodeDom.Compiler.GeneratedCodeAttribute("System.Resources.Tools.StronglyTypedResourceBuilder", "18.0.0.0")]
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
     [global::System.Runtime.CompilerServices.CompilerGeneratedAttribute()]
-    internal class A {
+    internal class Resources {
         
         private static global::System.Resources.ResourceManager resourceMan;
         
         private static global::System.Globalization.CultureInfo resourceCulture;
         
         [global::System.Diagnostics.CodeAnalysis.SuppressMessageAttribute("Microsoft.Performance", "CA1811:AvoidUncalledPrivateCode")]
-        internal A() {
+        internal Resources() {
         }
         
         /// <summary>
@@ -26,7 +26,7 @@ namespace A {
         internal static global::System.Resources.ResourceManager ResourceManager {
             get {
                 if (object.ReferenceEquals(resourceMan, null)) {
-                    global::System.Resources.ResourceManager temp = new global::System.Resources.ResourceManager("A.A", typeof(A).Assembly);
+                    global::System.Resources.ResourceManager temp = new global::System.Resources.ResourceManager("A.A", typeof(Resources).Assembly);
                     resourceMan = temp;
                 }
                 return resourceMan;
